@@ -1,0 +1,46 @@
+/*
+ * Tests of the mod's jobs, run through the stand-in game: the mod folder is loaded as the game
+ * loads it, so the tests reach the mod's classes only through the game's types and reflection.
+ */
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+using Verse;
+using Xunit;
+
+public class ModTests
+{
+    private static readonly Mod mod = LoadMod();
+
+    private static Mod LoadMod()
+    {
+        string root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "About", "About.xml")))
+        {
+            root = Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(root));
+        }
+
+        LoadedModManager.ConfigFolder = Path.Combine(Path.GetTempPath(), "WirelessMechCharger-tests-" + Guid.NewGuid());
+        LoadedModManager.LoadMod(root);
+        return LoadedModManager.ModHandles.Single();
+    }
+
+    private static FieldInfo Setting(string name) => mod.GetType().Assembly.GetType("LANDALIO.WirelessMechCharger.WirelessMechChargerSettings").GetField(name);
+
+    [Fact]
+    public void SettingsPageWritesSlidersAndTheNextStartReadsThemBack()
+    {
+        Listing_Standard.SliderInput.Enqueue(6f);
+        Listing_Standard.SliderInput.Enqueue(2f);
+        mod.DoSettingsWindowContents(new Rect());
+        Setting("chargeMultiplier").SetValue(null, 4f);
+        Setting("wasteMultiplier").SetValue(null, 1f);
+
+        Activator.CreateInstance(mod.GetType(), mod.Content);
+
+        Assert.Equal(6f, Setting("chargeMultiplier").GetValue(null));
+        Assert.Equal(2f, Setting("wasteMultiplier").GetValue(null));
+    }
+}
