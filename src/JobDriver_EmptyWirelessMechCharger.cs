@@ -25,8 +25,8 @@ namespace LANDALIO.WirelessMechCharger
         protected override IEnumerable<Toil> MakeNewToils()
         {
             this.FailOnDestroyedNullOrForbidden(ChargerInd);
-            // Ends the job if another worker has already emptied the charger.
-            this.FailOn(() => Charger == null || !Charger.HasStoredWastepacks());
+            // Ends the job if another worker has already emptied the charger before this one took its packs.
+            this.FailOn(() => Charger == null || pawn.carryTracker.CarriedThing == null && !Charger.HasStoredWastepacks());
 
             yield return Toils_Goto.GotoThing(ChargerInd, PathEndMode.Touch);
             yield return Toils_General.Wait(30).WithProgressBarToilDelay(ChargerInd);
