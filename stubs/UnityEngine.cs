@@ -4,22 +4,21 @@
  */
 using System;
 
-namespace UnityEngine
+namespace UnityEngine;
+
+public struct Rect
 {
-    public struct Rect
-    {
-    }
+}
 
-    public struct Color
-    {
-    }
+public struct Color
+{
+}
 
-    public static class Mathf
-    {
-        public static int Min(int a, int b) => Math.Min(a, b);
+public static class Mathf
+{
+    public static int Min(int a, int b) => Math.Min(a, b);
 
-        public static float Min(float a, float b) => Math.Min(a, b);
+    public static float Min(float a, float b) => Math.Min(a, b);
 
-        public static float Clamp(float value, float min, float max) => Math.Max(min, Math.Min(max, value));
-    }
+    public static float Clamp(float value, float min, float max) => Math.Max(min, Math.Min(max, value));
 }

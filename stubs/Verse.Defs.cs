@@ -13,158 +13,157 @@ using System.Linq;
 using System.Xml;
 using RimWorld;
 
-namespace Verse
+namespace Verse;
+
+public class Def
 {
-    public class Def
+    public string defName;
+    public string label;
+}
+
+public enum TickerType
+{
+    Never,
+    Normal
+}
+
+public class ThingDef : Def
+{
+    public Type thingClass = typeof(Thing);
+    public TickerType tickerType;
+    public int stackLimit = 1;
+    public List<CompProperties> comps = new List<CompProperties>();
+    public List<Type> placeWorkers = new List<Type>();
+    public List<StatModifier> statBases = new List<StatModifier>();
+    public RaceProperties race;
+
+    public T GetCompProperties<T>() where T : CompProperties => comps.OfType<T>().FirstOrDefault();
+}
+
+public class CompProperties
+{
+    public Type compClass = typeof(ThingComp);
+}
+
+public class RaceProperties
+{
+    public bool IsMechanoid;
+}
+
+public class JobDef : Def
+{
+    public Type driverClass;
+}
+
+public static class DefDatabase<T> where T : Def
+{
+    private static readonly Dictionary<string, T> defs = new Dictionary<string, T>();
+
+    public static IEnumerable<T> AllDefs => defs.Values;
+
+    // A def loaded again under its name replaces the earlier one.
+    public static T Add(T def) => defs[def.defName] = def;
+
+    public static T GetNamed(string defName)
     {
-        public string defName;
-        public string label;
-    }
-
-    public enum TickerType
-    {
-        Never,
-        Normal
-    }
-
-    public class ThingDef : Def
-    {
-        public Type thingClass = typeof(Thing);
-        public TickerType tickerType;
-        public int stackLimit = 1;
-        public List<CompProperties> comps = new List<CompProperties>();
-        public List<Type> placeWorkers = new List<Type>();
-        public List<StatModifier> statBases = new List<StatModifier>();
-        public RaceProperties race;
-
-        public T GetCompProperties<T>() where T : CompProperties => comps.OfType<T>().FirstOrDefault();
-    }
-
-    public class CompProperties
-    {
-        public Type compClass = typeof(ThingComp);
-    }
-
-    public class RaceProperties
-    {
-        public bool IsMechanoid;
-    }
-
-    public class JobDef : Def
-    {
-        public Type driverClass;
-    }
-
-    public static class DefDatabase<T> where T : Def
-    {
-        private static readonly Dictionary<string, T> defs = new Dictionary<string, T>();
-
-        public static IEnumerable<T> AllDefs => defs.Values;
-
-        // A def loaded again under its name replaces the earlier one.
-        public static T Add(T def) => defs[def.defName] = def;
-
-        public static T GetNamed(string defName)
+        if (defs.TryGetValue(defName, out T def))
         {
-            if (defs.TryGetValue(defName, out T def))
-            {
-                return def;
-            }
-
-            Log.Error($"Failed to find {typeof(T).Name} named {defName}.");
-            return null;
+            return def;
         }
-    }
 
-    public static class GenTypes
+        Log.Error($"Failed to find {typeof(T).Name} named {defName}.");
+        return null;
+    }
+}
+
+public static class GenTypes
+{
+    // Short names are also looked up in the game's own namespaces, as the game's XML allows.
+    public static Type GetTypeInAnyAssembly(string name)
     {
-        // Short names are also looked up in the game's own namespaces, as the game's XML allows.
-        public static Type GetTypeInAnyAssembly(string name)
+        foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
         {
-            foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
+            foreach (string ns in new[] { "", "Verse.", "RimWorld." })
             {
-                foreach (string ns in new[] { "", "Verse.", "RimWorld.", "Verse.AI." })
+                Type type = assembly.GetType(ns + name);
+                if (type != null)
                 {
-                    Type type = assembly.GetType(ns + name);
-                    if (type != null)
-                    {
-                        return type;
-                    }
+                    return type;
                 }
             }
+        }
 
-            return null;
+        return null;
+    }
+}
+
+public static class DirectXmlLoader
+{
+    public static void LoadDefs(string folder)
+    {
+        foreach (XmlElement node in ElementsIn(folder))
+        {
+            Type type = GenTypes.GetTypeInAnyAssembly(node.Name);
+            typeof(DefDatabase<>).MakeGenericType(type).GetMethod("Add").Invoke(null, new[] { ParseValue(node, type) });
         }
     }
 
-    public static class DirectXmlLoader
+    // The top-level elements of every XML file under folder, if there is one.
+    public static IEnumerable<XmlElement> ElementsIn(string folder) =>
+        (Directory.Exists(folder) ? Directory.GetFiles(folder, "*.xml", SearchOption.AllDirectories) : new string[0])
+        .SelectMany(file =>
+        {
+            var doc = new XmlDocument();
+            doc.Load(file);
+            return doc.DocumentElement.ChildNodes.OfType<XmlElement>();
+        });
+
+    public static object ParseValue(XmlNode node, Type type)
     {
-        public static void LoadDefs(string folder)
+        string className = (node as XmlElement)?.GetAttribute("Class");
+        if (!string.IsNullOrEmpty(className))
         {
-            foreach (XmlElement node in ElementsIn(folder))
+            type = GenTypes.GetTypeInAnyAssembly(className);
+        }
+
+        if (type == typeof(string))
+        {
+            return node.InnerText;
+        }
+
+        if (type == typeof(Type))
+        {
+            return GenTypes.GetTypeInAnyAssembly(node.InnerText.Trim());
+        }
+
+        if (type.IsEnum)
+        {
+            return Enum.Parse(type, node.InnerText.Trim());
+        }
+
+        if (type.IsPrimitive)
+        {
+            return Convert.ChangeType(node.InnerText.Trim(), type, CultureInfo.InvariantCulture);
+        }
+
+        object obj = Activator.CreateInstance(type);
+        var children = node.ChildNodes.OfType<XmlElement>();
+        if (obj is IList list)
+        {
+            foreach (XmlElement li in children)
             {
-                Type type = GenTypes.GetTypeInAnyAssembly(node.Name);
-                typeof(DefDatabase<>).MakeGenericType(type).GetMethod("Add").Invoke(null, new[] { ParseValue(node, type) });
+                list.Add(ParseValue(li, type.GetGenericArguments()[0]));
+            }
+        }
+        else
+        {
+            foreach (XmlElement child in children)
+            {
+                var field = type.GetField(child.Name);
+                field?.SetValue(obj, ParseValue(child, field.FieldType));
             }
         }
 
-        // The top-level elements of every XML file under folder, if there is one.
-        public static IEnumerable<XmlElement> ElementsIn(string folder) =>
-            (Directory.Exists(folder) ? Directory.GetFiles(folder, "*.xml", SearchOption.AllDirectories) : new string[0])
-            .SelectMany(file =>
-            {
-                var doc = new XmlDocument();
-                doc.Load(file);
-                return doc.DocumentElement.ChildNodes.OfType<XmlElement>();
-            });
-
-        public static object ParseValue(XmlNode node, Type type)
-        {
-            string className = (node as XmlElement)?.GetAttribute("Class");
-            if (!string.IsNullOrEmpty(className))
-            {
-                type = GenTypes.GetTypeInAnyAssembly(className);
-            }
-
-            if (type == typeof(string))
-            {
-                return node.InnerText;
-            }
-
-            if (type == typeof(Type))
-            {
-                return GenTypes.GetTypeInAnyAssembly(node.InnerText.Trim());
-            }
-
-            if (type.IsEnum)
-            {
-                return Enum.Parse(type, node.InnerText.Trim());
-            }
-
-            if (type.IsPrimitive)
-            {
-                return Convert.ChangeType(node.InnerText.Trim(), type, CultureInfo.InvariantCulture);
-            }
-
-            object obj = Activator.CreateInstance(type);
-            var children = node.ChildNodes.OfType<XmlElement>();
-            if (obj is IList list)
-            {
-                foreach (XmlElement li in children)
-                {
-                    list.Add(ParseValue(li, type.GetGenericArguments()[0]));
-                }
-            }
-            else
-            {
-                foreach (XmlElement child in children)
-                {
-                    var field = type.GetField(child.Name);
-                    field?.SetValue(obj, ParseValue(child, field.FieldType));
-                }
-            }
-
-            return obj;
-        }
+        return obj;
     }
 }
