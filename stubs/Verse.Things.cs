@@ -77,13 +77,19 @@ public class Thing : IExposable
 
     public void Destroy(DestroyMode mode = DestroyMode.Vanish)
     {
+        TakeOut();
+        Destroyed = true;
+    }
+
+    // Takes the thing off the map or out of the container that holds it.
+    private void TakeOut()
+    {
         if (Spawned)
         {
             DeSpawn();
         }
 
         holdingOwner?.Remove(this);
-        Destroyed = true;
     }
 
     // Splitting off the whole stack hands over this thing itself, taken out of where it was.
@@ -91,12 +97,7 @@ public class Thing : IExposable
     {
         if (count >= stackCount)
         {
-            if (Spawned)
-            {
-                DeSpawn();
-            }
-
-            holdingOwner?.Remove(this);
+            TakeOut();
             return this;
         }
 
