@@ -14,6 +14,11 @@ public class ModTests
 {
     private static readonly Mod mod = LoadMod();
 
+    // Loads the mod before any test runs, even one that never reads the field above.
+    static ModTests()
+    {
+    }
+
     private static Mod LoadMod()
     {
         string root = AppContext.BaseDirectory;
@@ -42,5 +47,30 @@ public class ModTests
 
         Assert.Equal(6f, Setting("chargeMultiplier").GetValue(null));
         Assert.Equal(2f, Setting("wasteMultiplier").GetValue(null));
+    }
+
+    [Fact]
+    public void ResetButtonAndASettingsFileMissingItsKeysBothGiveFourAndOne()
+    {
+        Setting("chargeMultiplier").SetValue(null, 7f);
+        Setting("wasteMultiplier").SetValue(null, 3f);
+        Listing_Standard.ButtonClicks.Add(0);
+        mod.DoSettingsWindowContents(new Rect());
+        Assert.Equal((4f, 1f), ((float)Setting("chargeMultiplier").GetValue(null), (float)Setting("wasteMultiplier").GetValue(null)));
+
+        Setting("chargeMultiplier").SetValue(null, 7f);
+        Setting("wasteMultiplier").SetValue(null, 3f);
+        File.WriteAllText(mod.SettingsFile, "<savedata />");
+        Activator.CreateInstance(mod.GetType(), mod.Content);
+        Assert.Equal((4f, 1f), ((float)Setting("chargeMultiplier").GetValue(null), (float)Setting("wasteMultiplier").GetValue(null)));
+    }
+
+    [Fact]
+    public void PlacementGhostDrawsTheRingAtItsCellWithTheDefsRadius()
+    {
+        var output = new StringWriter();
+        Console.SetOut(output);
+        GhostDrawer.DrawGhostThing(new IntVec3(3, 0, 4), Rot4.North, DefDatabase<ThingDef>.GetNamed("LANDALIO_WMC_WirelessMechCharger"), new Color());
+        Assert.Contains("radius ring at (3, 0, 4) radius 8", output.ToString());
     }
 }
