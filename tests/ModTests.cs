@@ -34,35 +34,39 @@ public class ModTests
 
     private static FieldInfo Setting(string name) => mod.GetType().Assembly.GetType("LANDALIO.WirelessMechCharger.WirelessMechChargerSettings").GetField(name);
 
+    private static (float, float) Multipliers() => ((float)Setting("chargeMultiplier").GetValue(null), (float)Setting("wasteMultiplier").GetValue(null));
+
+    private static void SetMultipliers(float charge, float waste)
+    {
+        Setting("chargeMultiplier").SetValue(null, charge);
+        Setting("wasteMultiplier").SetValue(null, waste);
+    }
+
     [Fact]
     public void SettingsPageWritesSlidersAndTheNextStartReadsThemBack()
     {
         Listing_Standard.SliderInput.Enqueue(6f);
         Listing_Standard.SliderInput.Enqueue(2f);
         mod.DoSettingsWindowContents(new Rect());
-        Setting("chargeMultiplier").SetValue(null, 4f);
-        Setting("wasteMultiplier").SetValue(null, 1f);
+        SetMultipliers(4f, 1f);
 
         Activator.CreateInstance(mod.GetType(), mod.Content);
 
-        Assert.Equal(6f, Setting("chargeMultiplier").GetValue(null));
-        Assert.Equal(2f, Setting("wasteMultiplier").GetValue(null));
+        Assert.Equal((6f, 2f), Multipliers());
     }
 
     [Fact]
     public void ResetButtonAndASettingsFileMissingItsKeysBothGiveFourAndOne()
     {
-        Setting("chargeMultiplier").SetValue(null, 7f);
-        Setting("wasteMultiplier").SetValue(null, 3f);
+        SetMultipliers(7f, 3f);
         Listing_Standard.ButtonClicks.Add(0);
         mod.DoSettingsWindowContents(new Rect());
-        Assert.Equal((4f, 1f), ((float)Setting("chargeMultiplier").GetValue(null), (float)Setting("wasteMultiplier").GetValue(null)));
+        Assert.Equal((4f, 1f), Multipliers());
 
-        Setting("chargeMultiplier").SetValue(null, 7f);
-        Setting("wasteMultiplier").SetValue(null, 3f);
+        SetMultipliers(7f, 3f);
         File.WriteAllText(mod.SettingsFile, "<savedata />");
         Activator.CreateInstance(mod.GetType(), mod.Content);
-        Assert.Equal((4f, 1f), ((float)Setting("chargeMultiplier").GetValue(null), (float)Setting("wasteMultiplier").GetValue(null)));
+        Assert.Equal((4f, 1f), Multipliers());
     }
 
     [Fact]
