@@ -87,11 +87,6 @@ public static class ReservationUtility
     {
         if (!p.CanReserve(target))
         {
-            if (errorOnFailed)
-            {
-                Log.Error($"{p.LabelShortCap} could not reserve {target.Key}.");
-            }
-
             return false;
         }
 

@@ -64,16 +64,7 @@ public static class DefDatabase<T> where T : Def
     // A def loaded again under its name replaces the earlier one.
     public static T Add(T def) => defs[def.defName] = def;
 
-    public static T GetNamed(string defName)
-    {
-        if (defs.TryGetValue(defName, out T def))
-        {
-            return def;
-        }
-
-        Log.Error($"Failed to find {typeof(T).Name} named {defName}.");
-        return null;
-    }
+    public static T GetNamed(string defName) => defs.TryGetValue(defName, out T def) ? def : null;
 }
 
 public static class GenTypes

@@ -283,6 +283,4 @@ public class Listing_Standard
 public static class Log
 {
     public static void Message(string text) => Console.WriteLine(text);
-
-    public static void Error(string text) => Console.WriteLine($"ERROR: {text}");
 }
