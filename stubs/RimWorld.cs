@@ -49,7 +49,6 @@ public class CompPowerTrader : ThingComp
 
 public class StatDef : Def
 {
-    public float defaultBaseValue;
 }
 
 public class StatModifier
@@ -70,9 +69,9 @@ public static class ThingDefOf
 
 public static class StatExtension
 {
-    // The def's base value for the stat, else the stat's default.
+    // The def's base value for the stat, else 0 as no stat here has another default.
     public static float GetStatValue(this Thing thing, StatDef stat, bool applyPostProcess = true) =>
-        thing.def.statBases.FirstOrDefault(m => m.stat.defName == stat.defName)?.value ?? stat.defaultBaseValue;
+        thing.def.statBases.FirstOrDefault(m => m.stat.defName == stat.defName)?.value ?? 0f;
 }
 
 public static class GenDate

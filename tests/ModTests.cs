@@ -47,9 +47,9 @@ public class ModTests
 
     private static float Level(Pawn mech) => mech.needs.TryGetNeed<Need_MechEnergy>().CurLevel;
 
-    private static int[] Stacks(Thing charger)
+    private static int[] Stacks(Building charger)
     {
-        ThingOwner container = ((ThingWithComps)charger).GetComp<CompThingContainer>().innerContainer;
+        ThingOwner container = charger.GetComp<CompThingContainer>().innerContainer;
         return Enumerable.Range(0, container.Count).Select(i => container[i].stackCount).ToArray();
     }
 
