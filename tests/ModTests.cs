@@ -9,6 +9,7 @@ using System.Reflection;
 using RimWorld;
 using UnityEngine;
 using Verse;
+using Verse.AI;
 using Xunit;
 
 public class ModTests
@@ -110,6 +111,29 @@ public class ModTests
         Assert.Equal(new[] { 5, 5, 5 }, Stacks(charger));
         Assert.Equal(level, Level(mech));
         Assert.True((bool)Call(charger, "ReadyForHauling"));
+    }
+
+    [Fact]
+    public void WorkScanEmptiesAFullChargerIntoStorageOnlyWhenStorageExists()
+    {
+        Building charger = Charger(4f, 100f);
+        Pawn hauler = Mech(12, 40f);
+        Run(1000);
+        charger.GetComp<CompPowerTrader>().PowerOn = false;
+        Assert.Null(JobGiver_Work.TryGiveJob(hauler));
+
+        // The third trip takes the last packs and must still place them.
+        var cells = new[] { 2, 3, 4 }.Select(x => new IntVec3(x, 0, 2)).ToList();
+        cells.ForEach(c => Find.CurrentMap.storageCells[c] = new() { ThingDefOf.Wastepack });
+        for (int trip = 0; trip < 3 && JobGiver_Work.TryGiveJob(hauler) is Job job; trip++)
+        {
+            hauler.jobs.StartJob(job);
+            Run(100);
+        }
+
+        Assert.Equal(15, cells.Sum(c => c.GetThingList(Find.CurrentMap).Sum(t => t is Pawn ? 0 : t.stackCount)));
+        Assert.Empty(Stacks(charger));
+        Assert.False((bool)Call(charger, "ReadyForHauling"));
     }
 
     [Fact]
